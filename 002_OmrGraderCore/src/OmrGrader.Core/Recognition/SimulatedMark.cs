@@ -1,0 +1,10 @@
+namespace OmrGrader.Core.Recognition;
+
+/// <summary>
+/// One filled bubble for <see cref="SheetMarker"/> to draw.
+/// </summary>
+public sealed record SimulatedMark(
+    string SectionId,
+    int QuestionIndex,
+    int OptionIndex,
+    MarkStyle Style = MarkStyle.Pencil);

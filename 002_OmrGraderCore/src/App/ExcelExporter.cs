@@ -127,7 +127,7 @@ public static class ExcelExporter
                 var q = r.Questions.First(x => x.SectionId == sid && x.QuestionIndex == qi);
                 var cell = ws.Cell(row, c++);
                 cell.Value = q.Unanswered ? "لم يظلّل" : q.Answer;
-                cell.Style.Fill.BackgroundColor = q.Status is MarkStatus.Double or MarkStatus.Faint
+                cell.Style.Fill.BackgroundColor = q.Status is MarkStatus.Multiple or MarkStatus.Doubtful
                     ? ReviewFill : q.Unanswered ? UnansweredFill : q.IsCorrect ? CorrectFill : WrongFill;
             }
             row++;

@@ -93,8 +93,8 @@ public sealed class Grader(OmrTemplate template, GradingScheme scheme)
         var status = !sheet.Reading.Aligned ? StudentStatus.Unreadable
                    : Flag("غياب") ? StudentStatus.Absent
                    : key is null ? StudentStatus.NoKey
-                   : Flag("غاش") ? StudentStatus.Cheating
-                   : StudentStatus.Graded;
+                   : Flag("غاش") ? StudentStatus.Cheat
+                   : StudentStatus.Present;
 
         var questions = new List<QuestionResult>();
         var sections = new List<SectionScore>();

@@ -52,5 +52,9 @@ public sealed partial class ExamLibrary(AppPaths paths)
             : null;
     }
 
+    /// <summary>Writes the exam file into its folder.</summary>
+    public static void Save(string folder, Exam exam) =>
+        File.WriteAllText(Path.Combine(folder, ExamFileName), JsonSerializer.Serialize(exam, TemplateStore.JsonOptions));
+
     public static string SheetsFolder(string examFolder) => Path.Combine(examFolder, "الأوراق");
 }

@@ -35,7 +35,7 @@ public static class GradesReport
         var rows = Rows(results, session.Roster);
         // متوسط الحاضرين فقط.
         var present = results
-            .Where(r => r.Status == StudentStatus.Ok || r.Status == StudentStatus.Cheat)
+            .Where(r => r.Status == StudentStatus.Present || r.Status == StudentStatus.Cheat)
             .ToList();
         var ar = CultureInfo.GetCultureInfo("ar-SA");
 

@@ -31,19 +31,6 @@ public enum ReviewCaseKind
     MissingSheet,
 }
 
-/// <param name="Text">What the teacher should know and do, in Arabic.</param>
-/// <param name="NeedsDecision">Shown with a box to tick: must be settled before grades are approved.</param>
-public sealed record ReviewCase(
-    int? SheetOrder,
-    string Student,
-    ReviewCaseKind Kind,
-    string Text,
-    bool NeedsDecision,
-    string? Section = null,
-    string? Question = null,
-    string? Reading = null,
-    byte[]? Crop = null);
-
 /// <summary>Lists everything that needs the teacher's attention before grades are exported: unread or
 /// colliding student numbers, colliding versions, uncertain marks, blank sheets, and students on the
 /// roster with no paper at all. Uncertain answers come with the close-up of the question so the teacher
@@ -301,7 +288,7 @@ public static class ReviewReport
         var union = BoxPt.Union(question.Options.Select(o => o.Box));
         const double groupHalf = 2;
         double groupPad = groupHalf * question.Options[0].Box.Width;
-        union = template.Direction == ColumnDirection.RightToLeft
+        union = template.Direction == ReadingDirection.RightToLeft
             ? union with { X = union.X - groupPad, Width = union.Width + groupPad }
             : union with { Width = union.Width + groupPad };
         double pad = question.Options[0].Box.Height * 0.45;

@@ -20,7 +20,7 @@ public static class ItemAnalysis
     {
         // 정상/부정행위자만 — 결시·보류·미인식은 분포 통계에서 제외.
         var responders = results
-            .Where(r => r.Status is StudentStatus.Normal or StudentStatus.Cheat)
+            .Where(r => r.Status is StudentStatus.Present or StudentStatus.Cheat)
             .OrderByDescending(r => r.Total)
             .ToList();
 

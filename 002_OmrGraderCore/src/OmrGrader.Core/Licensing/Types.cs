@@ -6,5 +6,5 @@ public sealed record LicenseState(
     string MessageAr)
 {
     /// <summary>هل يُسمح بالمسح والتصحيح؟</summary>
-    public bool CanScan => Mode is LicenseMode.Trial or LicenseMode.Active;
+    public bool CanScan => Mode is LicenseMode.Full;
 }

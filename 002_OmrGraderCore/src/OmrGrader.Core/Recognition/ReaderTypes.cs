@@ -19,7 +19,7 @@ public sealed record QuestionReading(
     public double Dy { get; init; }
 
     [JsonIgnore]
-    public bool NeedsReview => Status is MarkStatus.Ambiguous or MarkStatus.Unanswered;
+    public bool NeedsReview => Status is MarkStatus.Multiple or MarkStatus.Doubtful;
 }
 
 /// <summary>

@@ -502,8 +502,3 @@ public static class PdfTemplateBuilder
         [SectionKind.Score] = "درجات أخرى",
     };
 }
-
-/// <summary>نتيجة بناء القالب مع ما يحتاج المستخدم الانتباه إليه.</summary>
-public sealed record TemplateBuildResult(OmrTemplate Template, IReadOnlyList<string> Warnings);
-
-public sealed class TemplateBuildException(string message) : Exception(message);

@@ -59,7 +59,7 @@ public sealed class ReferenceSheet : IDisposable
     public int NormalizationKernel => (int)Math.Round(BubbleHeightPx * 2.2);
 
     public static ReferenceSheet FromPdf(OmrTemplate template, string pdfPath, int dpi = DefaultDpi) =>
-        new(template, ImageLoader.RenderPdfPage(pdfPath, dpi: dpi));
+        new(template, ImageLoader.RenderPdfPage(pdfPath, 0, dpi));
 
     public Rect2d ToPx(BoxPt box) => new(
         box.X * PxPerPt, box.Y * PxPerPt, box.Width * PxPerPt, box.Height * PxPerPt);

@@ -339,7 +339,7 @@ public sealed class ExamSession : IDisposable
             // A sheet whose key is locked waits on that key: rejected, or not yet accepted.
             else if (access == SheetAccess.Visible && key != null && view.KeyLocked(key.Sheet))
             {
-                access = view.KeyRejected(key.Sheet) ? SheetAccess.WrongKey : SheetAccess.KeyAwaitingAcceptance;
+                access = view.KeyRejected(key.Sheet) ? SheetAccess.NeedsSubscription : SheetAccess.KeyLocked;
             }
 
             if (access != SheetAccess.Visible)

@@ -188,7 +188,7 @@ public partial class ExamWindow : Window
             Dpi: DpiBox.SelectedIndex switch { 0 => 200, 2 => 400, _ => 300 },
             Grayscale: true,
             Duplex: DuplexBox.IsChecked == true,
-            ShowScannerUi: ScannerUiBox.IsChecked == true);
+            ShowScannerWindow: ScannerUiBox.IsChecked == true);
         var pending = new List<Task>();
         var received = 0;
         var done = 0;
@@ -247,11 +247,11 @@ public partial class ExamWindow : Window
         // The licence may have changed while the dialog was open.
         switch (LicenseService.Default.Current().Mode)
         {
-            case LicenseMode.SignedOut:
+            case LicenseMode.None:
                 LicenseGate.RequireSignIn(this,
                     "خرجت من حسابك أثناء اختيار الملفات. سجّل الدخول، ثم استورد الأوراق.");
                 return;
-            case LicenseMode.Frozen:
+            case LicenseMode.UpdateRequired:
                 Ui.Info(this,
                     "هذا الإصدار من البرنامج قديم ولا يستورد أوراقًا حتى يُحدَّث. أغلق البرنامج وافتحه وأنت متصل بالإنترنت فيتحدّث تلقائيًّا.");
                 return;
@@ -442,7 +442,7 @@ public partial class ExamWindow : Window
             var free = withheld.GetValueOrDefault(s.Id);
             if (free != default)
                 return new SheetRow(s, s.Order, "طالب", s.StudentId, name, version, "🔒", "", "",
-                    review > 0 ? review.ToString() : "", FreeSheetView.Describe(free), false, NeedsReview: free == SheetAccess.Expired, false);
+                    review > 0 ? review.ToString() : "", FreeSheetView.Describe(free), false, NeedsReview: free == SheetAccess.NeedsSubscription, false);
 
             var blank = r is not null && r.IsBlank;
             return new SheetRow(s, s.Order, "طالب", s.StudentId, name, version,
@@ -461,7 +461,7 @@ public partial class ExamWindow : Window
         var previous = rows.FirstOrDefault(row => row.Sheet.Id == selectedId) ?? (rows.Count > 0 && selectedId is null ? rows[0] : null);
         SheetsGrid.SelectedItem = previous;
 
-        var graded = _results.Where(r => r.Status is StudentStatus.Graded or StudentStatus.NeedsReview).ToList();
+        var graded = _results.Where(r => r.Status is StudentStatus.Present or StudentStatus.Cheat).ToList();
         var keys = _session.Exam.Sheets.Count(s => s.Role == SheetRole.Key);
         var needReview = _session.Exam.Sheets.Count(s => s.Role != SheetRole.Ignored && s.PendingReviewCount > 0);
         var pending = _session.Exam.Sheets.Count(s => s.Role == SheetRole.Student);
@@ -543,10 +543,10 @@ public partial class ExamWindow : Window
                 var read = sheet.Reading.Find(section.Id, qi);
                 foreach (var oi in selected)
                 {
-                    var kind = sheet.Role == SheetRole.Key ? OverlayKind.KeyMark
-                        : section.IsTeacherScore ? OverlayKind.TeacherScore
-                        : section.IsChoice && qr?.Graded == true ? (qr.IsCorrect ? OverlayKind.Right : OverlayKind.Wrong)
-                        : withheld ? OverlayKind.Crossed
+                    var kind = sheet.Role == SheetRole.Key ? OverlayKind.Key
+                        : section.IsTeacherScore ? OverlayKind.Teacher
+                        : section.IsChoice && qr?.Graded == true ? (qr.IsCorrect ? OverlayKind.Correct : OverlayKind.Wrong)
+                        : withheld ? OverlayKind.Plain
                         : OverlayKind.Selected;
                     overlays.Add(new Overlay(BoxOf(oi), kind));
                 }
@@ -559,7 +559,7 @@ public partial class ExamWindow : Window
                         overlays.Add(new Overlay(BoxOf(ci), OverlayKind.ShouldBe));
                 // Where the reader could not decide, circle every bubble with at
                 // least a weak fill so the teacher sees what to decide.
-                if (status is MarkStatus.TooLight or MarkStatus.Ambiguous)
+                if (status is MarkStatus.Doubtful or MarkStatus.Multiple)
                 {
                     IReadOnlyList<int> marked = read is not null
                         ? Enumerable.Range(0, read.Fills.Count).Where(i => read.Fills[i] >= RecognitionSettings.Default.WeakFill).ToList()
@@ -609,7 +609,7 @@ public partial class ExamWindow : Window
             var chosen = string.Join("+", q.Selected.Select(i => section.Questions[q.QuestionIndex].Options[i].Label));
             // The two kinds need different decisions: a crossed-out answer has
             // to be counted by the reader, a half-filled one has to be re-marked.
-            var cause = q.Status == MarkStatus.Ambiguous ? "أكثر من تظليل" : "تظليل خفيف أو أثر ممحاة";
+            var cause = q.Status == MarkStatus.Multiple ? "أكثر من تظليل" : "تظليل خفيف أو أثر ممحاة";
             items.Add($"🟠 {section.Title} — سؤال {q.QuestionName}: {cause} (القراءة: {chosen})");
         }
         if (ResultBySheet(sheet) is { } sr && sr.UnansweredCount > 0)
@@ -757,7 +757,7 @@ public partial class ExamWindow : Window
         var note = WithheldNote();
         if (_results.Count == 0) { Ui.Info(this, note.Count > 0 ? note.Note : "لا توجد نتائج بعد: امسح ورقة المعلم وأوراق الطلاب أولًا."); return; }
         if (note.Count > 0 && !Ui.Confirm(this, note.Note + "\n\nمتابعة بالأوراق الظاهرة؟")) return;
-        var unresolved = _session.ReviewCases(includeLeftovers: false).Count(c => c.NeedsDecision);
+        var unresolved = _session.ReviewCases(withCrops: false).Count(c => c.NeedsDecision);
         if (unresolved > 0 && !Ui.Confirm(this,
             $"يوجد {unresolved} حالة تحتاج قرار المعلم ولم تُراجع بعد.\n\n" +
             "يُنصح بمراجعة «تقرير الحالات» أولًا. طباعة كشف الدرجات الآن على حاله؟")) return;
@@ -899,7 +899,7 @@ public partial class ExamWindow : Window
         var note = WithheldNote();
         if (_results.Count == 0) { Ui.Info(this, note.Count > 0 ? note.Note : "لا توجد نتائج بعد: امسح ورقة المعلم وأوراق الطلاب أولًا."); return; }
         if (note.Count > 0 && !Ui.Confirm(this, note.Note + "\n\nمتابعة بالأوراق الظاهرة؟")) return;
-        var unresolved = _session.ReviewCases(includeLeftovers: false).Count(c => c.NeedsDecision);
+        var unresolved = _session.ReviewCases(withCrops: false).Count(c => c.NeedsDecision);
         if (unresolved > 0 && !Ui.Confirm(this,
             $"يوجد {unresolved} حالة تحتاج قرار المعلم ولم تُراجع بعد " +
             $"(تظليلتان، أو تظليل خفيف، أو رقم طالب غير مقروء…).\n\n" +

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
     {
         var state = LicenseService.Default.Current();
         LicenseBadgeText.Text = LicenseText.Badge(state);
-        ApplySignIn(state.Mode != LicenseMode.Blocked);
+        ApplySignIn(state.Mode != LicenseMode.None);
         Account.Refresh();
     }
 
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             e.Exam.CreatedAt.ToString("yyyy/MM/dd HH:mm"))).ToList();
         TemplatesGrid.ItemsSource = _templates.List().Select(t => new TemplateRow(
             t, t.Name, t.Template.LayoutCode ?? "—", t.Template.BubbleCount,
-            string.Join("، ", t.Template.Sections.Where(s => s.Kind != SectionKind.Ignore)
+            string.Join("، ", t.Template.Sections.Where(s => s.Kind != SectionKind.Flag)
                 .Select(s => $"{s.Title} {s.Questions.Count}")))).ToList();
     }
 
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         { TemplatePreview.Sheet.Show(null, null, Array.Empty<Overlay>()); return; }
         var tpl = row.Stored.Template;
         TemplateDetails.Text =
-            $"{tpl.Name} — {(tpl.Direction == ReadingDirection.Arabic ? "ورقة عربية" : "ورقة إنجليزية")}، " +
+            $"{tpl.Name} — {(tpl.Direction == ReadingDirection.RightToLeft ? "ورقة عربية" : "ورقة إنجليزية")}، " +
             $"الباركود: {(tpl.BarcodeBox != null ? "موجود" : "لا يوجد")}. " +
             "الدوائر الزرقاء = الفقاعات التي تعرّف عليها البرنامج.";
         using var rendering = Core.Imaging.ImageLoader.RenderPdfPage(row.Stored.PdfPath, 0, 110);

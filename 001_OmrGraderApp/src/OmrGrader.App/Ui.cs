@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using OpenCvSharp;
+using Window = System.Windows.Window;
 
 namespace OmrGrader.App;
 

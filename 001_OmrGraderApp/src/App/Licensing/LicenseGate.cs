@@ -34,20 +34,20 @@ internal static class LicenseGate
         LicenseState state = LicenseService.Default.Current();
         switch (state.Mode)
         {
-            case LicenseMode.SignedOut:
+            case LicenseMode.None:
                 RequireSignIn(owner,
                     "سجّل الدخول بحسابك أولًا. بعد الدخول تعود نافذة الاختبار، فابدأ المسح.");
                 return false;
 
-            case LicenseMode.Online:
+            case LicenseMode.Full:
                 return true;
 
-            case LicenseMode.Outdated:
+            case LicenseMode.UpdateRequired:
                 Ui.Info(owner, "هذا الإصدار من البرنامج قديم ولا يمسح حتى يُحدَّث.\n\n"
                              + "أغلق البرنامج وافتحه وأنت متصل بالإنترنت فيتحدّث تلقائيًّا، أو نزّل آخر إصدار من صفحة التحميل في الموقع.");
                 return false;
 
-            case LicenseMode.Locked:
+            case LicenseMode.Free:
                 if (state.Claims is { Plan: "free" } free)
                 {
                     if (free.FreeUsed >= free.FreeLimit)

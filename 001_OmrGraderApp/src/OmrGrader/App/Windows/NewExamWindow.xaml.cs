@@ -68,7 +68,7 @@ public partial class NewExamWindow : Window
             ? "القالب = شكل ورقة هذا الاختبار. لكل اختبار من البوابة قالبه."
             : "لا يوجد قالب بعد: اضغط «إضافة قالب من البوابة» واختر ملف القالب ثم ملف ورقة المعلم.";
         TemplateHint.Foreground = hasTemplate
-            ? (System.Windows.Media.Brush)FindResource("Muted")
+            ? (System.Windows.Media.Brush)FindResource("MutedText")
             : System.Windows.Media.Brushes.DarkOrange;
         CreateButton.IsEnabled = SelectedTemplate is not null;
     }

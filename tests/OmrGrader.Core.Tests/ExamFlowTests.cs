@@ -14,19 +14,6 @@ public sealed class ExamFlowTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    internal static readonly int[] Key = [0, 1, 2, 3, 0, 1, 2, 3, 0, 1];
-    internal static readonly int[] KeyTrueFalse = [0, 1, 0, 1];
-
-    /// <summary>Marks for a sheet: version أ, the given multiple-choice and true/false answers, an essay score.</summary>
-    internal static List<SimulatedMark> Marks(int[] choice, int[] trueFalse, int essay, int version = 0)
-    {
-        var marks = new List<SimulatedMark> { new("testVersion", 0, version) };
-        marks.AddRange(choice.Select((o, q) => new SimulatedMark("multipleChoice", q, o)).Where(m => m.OptionIndex >= 0));
-        marks.AddRange(trueFalse.Select((o, q) => new SimulatedMark("trueFalse", q, o)));
-        marks.Add(new SimulatedMark("essay", 0, essay));
-        return marks;
-    }
-
     [Fact]
     public void Teacher_and_students_sheets_are_read_and_graded_against_the_teachers_key()
     {
@@ -45,10 +32,9 @@ public sealed class ExamFlowTests : IDisposable
             session.AddPage(image, code + ".png");
         }
 
-        Scan(PortalSheet.TeacherCode, Marks(Key, KeyTrueFalse, 5), 1);
-        Scan("1001", Marks(Key, KeyTrueFalse, 4), 2);
-        int[] second = [0, 1, 2, 3, 0, 1, 2, 0, 1, 2];            // three wrong
-        Scan("1002", Marks(second, [1, 1, 0, 1], 2), 3);           // one wrong
+        Scan(PortalSheet.TeacherCode, SheetsFixture.Marks(SheetsFixture.KeyA, SheetsFixture.TrueFalse, 5), 1);
+        Scan("1001", SheetsFixture.Marks(SheetsFixture.KeyA, SheetsFixture.TrueFalse, 4), 2);
+        Scan("1002", SheetsFixture.Marks(SheetsFixture.Second, [1, 1, 0, 1], 2), 3);   // three wrong, one wrong
 
         var results = session.Grade();
 

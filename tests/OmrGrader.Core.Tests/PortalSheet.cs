@@ -57,11 +57,11 @@ internal static class PortalSheet
         return path;
     }
 
-    /// <summary>Prints the sheet with the given student code in its barcode.</summary>
+    /// <summary>Prints the sheet with the given student code in its barcode ("" for no barcode).</summary>
     public static string WritePdf(string folder, string code, float width = 595, float height = 842, int pages = 1)
     {
         var template = Template();
-        var path = Path.Combine(folder, $"ورقة-{code}-{width}.pdf");
+        var path = Path.Combine(folder, $"ورقة-{code}-{width}-{pages}.pdf");
         using (var stream = File.Create(path))
         using (var pdf = SKDocument.CreatePdf(stream))
         {
@@ -112,6 +112,7 @@ internal static class PortalSheet
                 }
             }
 
+        if (code == "") return;
         var bars = new Code128Writer().encode(code, BarcodeFormat.CODE_128, 0, 1);
         var box = template.BarcodeBox!.Value;
         var module = (float)box.Width / bars.Width;

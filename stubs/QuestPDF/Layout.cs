@@ -238,7 +238,7 @@ internal sealed class TextElement(bool centered) : Element
         float used = 0;
         foreach (var piece in pieces)
         {
-            if (piece.Text == "\n" || (used + piece.Width > width && lines[^1].Count > 0 && piece.Direction != 0))
+            if (piece.Text == "\n" || (used + piece.Width > width && lines[^1].Count > 0 && !string.IsNullOrWhiteSpace(piece.Text)))
             {
                 lines.Add([]);
                 used = 0;
@@ -366,7 +366,7 @@ internal static class Fonts
         .SelectMany(d => Directory.EnumerateFiles(d, "*", SearchOption.AllDirectories))
         .Where(f => f.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".otf", StringComparison.OrdinalIgnoreCase))
         .Order(StringComparer.Ordinal)
-        .Select(SKTypeface.FromFile).OfType<SKTypeface>()
+        .Select(f => SKTypeface.FromFile(f)).OfType<SKTypeface>()
         .OrderBy(t => t.FontStyle.Weight != (int)SKFontStyleWeight.Normal || t.FontStyle.Slant != SKFontStyleSlant.Upright)
         .ToList());
 
@@ -380,8 +380,9 @@ internal static class Fonts
 
     private static bool Covers(SKTypeface typeface, string text)
     {
+        // An empty typeface (a family Skia could not find) has no glyphs at all.
         using var font = new SKFont(typeface);
-        return text.Length == 0 || font.ContainsGlyphs(text);
+        return typeface.GlyphCount > 0 && (text.Length == 0 || font.ContainsGlyphs(text));
     }
 
     public static SKShaper Shaper(SKTypeface typeface)

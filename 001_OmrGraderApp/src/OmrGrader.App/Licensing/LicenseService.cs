@@ -64,7 +64,7 @@ public sealed class LicenseService
         var now = Now;
         var state = LicenseEvaluator.Evaluate(payload, Fingerprint, now, c.LastSeen, AppVersion);
         // The clock's high-water mark only moves forward.
-        if (now > c.LastSeen + 60) Store(c with { LastSeen = now });
+        if (now > c.LastSeen + 60) Update(x => x with { LastSeen = Math.Max(x.LastSeen, now) });
         return state;
     }
 
@@ -105,8 +105,15 @@ public sealed class LicenseService
 
         var answer = await _api.ConsumeAsync(c.DeviceKey, c.DeviceId, term, items.Select(i => i.Item).ToList())
             .ConfigureAwait(false);
-        if (answer.Outcome == ApiOutcome.Revoked) Forget();
-        if (answer.Value is not { } consumed) return new SheetSync(0, answer.MessageAr);
+        if (answer.Value is not { } consumed)
+        {
+            if (answer.Outcome == ApiOutcome.Revoked)
+            {
+                Forget();
+                Changed?.Invoke();
+            }
+            return new SheetSync(0, answer.MessageAr);
+        }
 
         if (!string.IsNullOrEmpty(consumed.Receipt)) FreeSheetLedger.AddAll(ledger.Receipts, [consumed.Receipt]);
         foreach (var rejected in consumed.Rejected ?? [])
@@ -121,7 +128,7 @@ public sealed class LicenseService
                 ledger.Sent[id] = new SentSheet { H = item.Item.H, Term = consumed.Term, Manual = item.Manual };
         FreeSheetLedger.Save(folder, ledger);
 
-        if (!string.IsNullOrEmpty(consumed.Token)) Store(c with { Token = consumed.Token });
+        if (!string.IsNullOrEmpty(consumed.Token)) Update(x => x with { Token = consumed.Token });
         Changed?.Invoke();
         return new SheetSync(Math.Max(0, Visible(View(ledger, examUid, countKey), sheets) - before), null);
     }
@@ -139,7 +146,7 @@ public sealed class LicenseService
             .ConfigureAwait(false);
         if (answer.Outcome == ApiOutcome.Revoked) Forget();
         else if (answer.Value is { } refreshed)
-            Store(c with { Token = refreshed.Token, LastSeen = Math.Max(c.LastSeen, answer.ServerTime ?? 0) });
+            Update(x => x with { Token = refreshed.Token, LastSeen = Math.Max(x.LastSeen, answer.ServerTime ?? 0) });
         Changed?.Invoke();
         return answer.Outcome;
     }
@@ -150,8 +157,8 @@ public sealed class LicenseService
         var answer = await _api.ActivateAsync(email, password, Fingerprint, Environment.MachineName,
             AppVersion.ToString(3), RuntimeInformation.OSDescription).ConfigureAwait(false);
         if (answer.Value is not { } activated) return answer.MessageAr;
-        Store(new Credentials(activated.DeviceId, activated.DeviceKey, activated.Token,
-            Math.Max(_credentials.LastSeen, answer.ServerTime ?? 0), activated.Account?.SchoolName));
+        Update(x => new Credentials(activated.DeviceId, activated.DeviceKey, activated.Token,
+            Math.Max(x.LastSeen, answer.ServerTime ?? 0), activated.Account?.SchoolName));
         Changed?.Invoke();
         return null;
     }
@@ -168,13 +175,14 @@ public sealed class LicenseService
     }
 
     /// <summary>Forgets the device, keeping only the clock's high-water mark.</summary>
-    private void Forget() => Store(new Credentials(0, null, null, _credentials.LastSeen, null));
+    private void Forget() => Update(x => Credentials.Empty with { LastSeen = x.LastSeen });
 
-    private void Store(Credentials credentials)
+    /// <summary>Changes the stored credentials and writes them to the file.</summary>
+    private void Update(Func<Credentials, Credentials> change)
     {
         lock (_gate)
         {
-            _credentials = credentials;
+            var credentials = _credentials = change(_credentials);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_file)!);

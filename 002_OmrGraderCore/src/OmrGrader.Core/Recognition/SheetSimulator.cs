@@ -97,6 +97,7 @@ public static class SheetSimulator
         if (options.Noise > 0)
         {
             using var noise = new Mat(warped.Size(), MatType.CV_16SC1);
+            Cv2.SetTheRNG((ulong)options.Seed);
             Cv2.Randn(noise, new Scalar(0), new Scalar(options.Noise));
             using var signed = new Mat();
             warped.ConvertTo(signed, MatType.CV_16SC1);

@@ -224,7 +224,7 @@ internal sealed class TextElement(bool centered) : Element
             foreach (var token in Regex.Split(text, @"(\n|[ \t]+)").Where(t => t.Length > 0))
             {
                 var typeface = Fonts.For(style.Families, token);
-                var font = new SKFont(typeface, style.Size ?? 12) { Embolden = style.Bold == true };
+                var font = Fonts.Font(typeface, style.Size ?? 12, style.Bold == true);
                 var shaper = Fonts.Shaper(typeface);
                 pieces.Add(new Piece(token, font, shaper, style.Color, shaper.Shape(token, font).Width, Fonts.Direction(token)));
             }
@@ -336,22 +336,25 @@ internal sealed class LineElement(float thickness) : Element
 internal static class Fonts
 {
     private static readonly Dictionary<SKTypeface, SKShaper> Shapers = [];
-    private static readonly Dictionary<(string, string), SKTypeface> Found = [];
+    private static readonly Dictionary<string, SKTypeface?> Families = [];
+    private static readonly Dictionary<(SKTypeface, float, bool), SKFont> Sized = [];
 
     public static SKTypeface For(IReadOnlyList<string> families, string text)
     {
-        var key = (string.Join("|", families), text);
-        lock (Found)
-        {
-            if (Found.TryGetValue(key, out var known)) return known;
-            var visible = string.Concat(text.Where(c => !char.IsWhiteSpace(c)));
-            var typeface = families.Select(Family).FirstOrDefault(t => t != null && Covers(t, visible))
-                ?? visible.Select(c => SKFontManager.Default.MatchCharacter(c)).FirstOrDefault(t => t != null && Covers(t, visible))
-                ?? Installed.Value.FirstOrDefault(t => Covers(t, visible))
-                ?? Installed.Value.FirstOrDefault(t => Covers(t, "ع"))
-                ?? SKTypeface.Default;
-            return Found[key] = typeface;
-        }
+        var visible = string.Concat(text.Where(c => !char.IsWhiteSpace(c)));
+        return families.Select(Family).FirstOrDefault(t => t != null && Covers(t, visible))
+            ?? visible.Select(c => SKFontManager.Default.MatchCharacter(c)).FirstOrDefault(t => t != null && Covers(t, visible))
+            ?? Installed.Value.FirstOrDefault(t => Covers(t, visible))
+            ?? Installed.Value.FirstOrDefault(t => Covers(t, "ع"))
+            ?? SKTypeface.Default;
+    }
+
+    /// <summary>One font object for each typeface, size and weight, kept for the reports that follow.</summary>
+    public static SKFont Font(SKTypeface typeface, float size, bool bold)
+    {
+        lock (Sized)
+            return Sized.TryGetValue((typeface, size, bold), out var font) ? font
+                : Sized[(typeface, size, bold)] = new SKFont(typeface, size) { Embolden = bold };
     }
 
     /// <summary>The font files of this computer, regular weights first. Skia's Linux build that
@@ -373,9 +376,13 @@ internal static class Fonts
     private static SKTypeface? Family(string family)
     {
         if (FontManager.Registered.TryGetValue(family, out var registered)) return registered;
-        var installed = SKFontManager.Default.MatchFamily(family);
-        return installed?.FamilyName.Equals(family, StringComparison.OrdinalIgnoreCase) == true ? installed
-            : Installed.Value.FirstOrDefault(t => t.FamilyName.Equals(family, StringComparison.OrdinalIgnoreCase));
+        lock (Families)
+        {
+            if (Families.TryGetValue(family, out var known)) return known;
+            var installed = SKFontManager.Default.MatchFamily(family);
+            return Families[family] = installed?.FamilyName.Equals(family, StringComparison.OrdinalIgnoreCase) == true ? installed
+                : Installed.Value.FirstOrDefault(t => t.FamilyName.Equals(family, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
     private static bool Covers(SKTypeface typeface, string text)

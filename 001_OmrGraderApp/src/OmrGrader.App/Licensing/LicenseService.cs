@@ -50,14 +50,18 @@ public sealed class LicenseService
         $"{Environment.MachineName}|{Environment.UserDomainName}|{RuntimeInformation.OSDescription}|{Environment.ProcessorCount}")));
 
     /// <summary>The name of the signed-in account, or null.</summary>
-    public string? AccountName => _credentials.Account;
+    public string? AccountName => Stored.Account;
+
+    private Credentials Stored
+    {
+        get { lock (_gate) return _credentials; }
+    }
 
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     public LicenseState Current()
     {
-        Credentials c;
-        lock (_gate) c = _credentials;
+        var c = Stored;
         var payload = Jws.Verify(c.Token, LicenseKeys.Ring, TokenType);
         if (payload is null)
             return new LicenseState(LicenseMode.None, null, "لم تسجّل الدخول على هذا الجهاز. سجّل الدخول بحساب مُصحِّح البوابة.");
@@ -78,10 +82,10 @@ public sealed class LicenseService
     public FreeScan? MarkForReplacedSheets() => MarkForNewSheets();
 
     public FreeSheetView ViewFor(string examFolder, Exam exam)
-        => View(FreeSheetLedger.Load(examFolder), exam.Uid, exam.CountKey);
+        => View(FreeSheetLedger.Load(examFolder), exam.Uid, exam.CountKey, Current().Claims?.AccountId);
 
-    private FreeSheetView View(FreeSheetLedger ledger, string? examUid, string? countKey)
-        => FreeSheetView.Build(ledger, examUid ?? "", countKey, LicenseKeys.Ring, Current().Claims?.AccountId);
+    private static FreeSheetView View(FreeSheetLedger ledger, string? examUid, string? countKey, long? account)
+        => FreeSheetView.Build(ledger, examUid ?? "", countKey, LicenseKeys.Ring, account);
 
     /// <summary>
     /// Sends the exam's free sheets that wait for the account, records the answer in the exam's
@@ -91,14 +95,14 @@ public sealed class LicenseService
         IReadOnlyList<ExamSheet> sheets)
     {
         if (string.IsNullOrEmpty(examUid)) return new SheetSync(0, null);
-        Credentials c;
-        lock (_gate) c = _credentials;
-        var term = Current().Claims?.Term;
-        if (c.DeviceKey is null || term is null)
+        var c = Stored;
+        var claims = Current().Claims;
+        if (c.DeviceKey is null || claims is null)
             return new SheetSync(0, "سجّل الدخول بحسابك أولًا.");
+        var term = claims.Term;
 
         var ledger = FreeSheetLedger.Load(folder);
-        var view = View(ledger, examUid, countKey);
+        var view = View(ledger, examUid, countKey, claims.AccountId);
         var before = Visible(view, sheets);
         var items = view.ItemsToSend(sheets, h => ledger.RejectedTerm.GetValueOrDefault(h) != term, false);
         if (items.Count == 0) return new SheetSync(0, null);
@@ -130,7 +134,7 @@ public sealed class LicenseService
 
         if (!string.IsNullOrEmpty(consumed.Token)) Update(x => x with { Token = consumed.Token });
         Changed?.Invoke();
-        return new SheetSync(Math.Max(0, Visible(View(ledger, examUid, countKey), sheets) - before), null);
+        return new SheetSync(Math.Max(0, Visible(View(ledger, examUid, countKey, claims.AccountId), sheets) - before), null);
     }
 
     private static int Visible(FreeSheetView view, IReadOnlyList<ExamSheet> sheets)
@@ -139,8 +143,7 @@ public sealed class LicenseService
     /// <summary>Asks for a new token, telling how many free sheets wait to be sent.</summary>
     public async Task<ApiOutcome> RefreshAsync(int pending)
     {
-        Credentials c;
-        lock (_gate) c = _credentials;
+        var c = Stored;
         if (c.DeviceKey is null) return ApiOutcome.Rejected;
         var answer = await _api.RefreshAsync(c.DeviceKey, c.DeviceId, Fingerprint, AppVersion.ToString(3), pending)
             .ConfigureAwait(false);
@@ -166,8 +169,7 @@ public sealed class LicenseService
     /// <summary>Signs this computer out of the account and forgets its credentials.</summary>
     public async Task SignOutAsync()
     {
-        Credentials c;
-        lock (_gate) c = _credentials;
+        var c = Stored;
         if (c.DeviceKey is not null)
             await _api.DeactivateAsync(c.DeviceKey, c.DeviceId, Fingerprint).ConfigureAwait(false);
         Forget();

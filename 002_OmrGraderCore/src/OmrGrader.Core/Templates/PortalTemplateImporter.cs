@@ -11,9 +11,9 @@ public static class PortalTemplateImporter
 {
     public static TemplateBuildResult Import(string jsonPath, string pdfPath)
     {
-        OmrTemplate template;
+        OmrTemplate? template;
         try { template = TemplateStore.Load(jsonPath); }
-        catch (JsonException) { template = null!; }
+        catch (JsonException) { template = null; }
         if (template?.Name is null || template.Sections is null || template.PageWidthPt <= 0)
             throw new TemplateBuildException($"الملف «{Path.GetFileName(jsonPath)}» ليس ملف قالب من البوابة. نزّل «ملف القالب» من صفحة الاختبار.");
 

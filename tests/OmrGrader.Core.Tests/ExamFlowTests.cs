@@ -1,40 +1,20 @@
-using OmrGrader.Core.Data;
 using OmrGrader.Core.Grading;
-using OmrGrader.Core.Recognition;
 
 namespace OmrGrader.Core.Tests;
 
 /// <summary>
-/// The program's whole path: a template from the portal, a new exam, the teacher's sheet and
-/// two students' sheets scanned in, and the grades.
+/// The program's whole path, as <see cref="SheetsFixture"/> takes it: a template from the portal
+/// (<c>TemplateLibrary.ImportPortal</c>), a new exam (<c>ExamLibrary.Create</c>, <c>ExamSession.Open</c>),
+/// the teacher's sheet and two students' sheets scanned in (<c>AddPage</c>), then the exam opened
+/// again from its folder and graded.
 /// </summary>
-public sealed class ExamFlowTests : IDisposable
+[Collection(SheetsCollection.Name)]
+public sealed class ExamFlowTests(SheetsFixture fixture)
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("omr-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
     [Fact]
     public void Teacher_and_students_sheets_are_read_and_graded_against_the_teachers_key()
     {
-        var paths = new AppPaths(Path.Combine(_root, "data"));
-        var templates = new TemplateLibrary(paths);
-        var teacherPdf = PortalSheet.WritePdf(_root, PortalSheet.TeacherCode);
-        var (stored, _) = templates.ImportPortal(PortalSheet.WriteJson(_root), teacherPdf);
-
-        var folder = new ExamLibrary(paths).Create(new Exam { Name = "العلوم", TemplateName = stored.Name });
-        using var session = ExamSession.Open(folder, templates);
-
-        void Scan(string code, List<SimulatedMark> marks, int seed)
-        {
-            using var image = SheetSimulator.Render(stored.Template, PortalSheet.WritePdf(_root, code), marks,
-                new SimulationOptions { Seed = seed, RotationDegrees = 0.6, ShiftXmm = 1.5 });
-            session.AddPage(image, code + ".png");
-        }
-
-        Scan(PortalSheet.TeacherCode, SheetsFixture.Marks(SheetsFixture.KeyA, SheetsFixture.TrueFalse, 5), 1);
-        Scan("1001", SheetsFixture.Marks(SheetsFixture.KeyA, SheetsFixture.TrueFalse, 4), 2);
-        Scan("1002", SheetsFixture.Marks(SheetsFixture.Second, [1, 1, 0, 1], 2), 3);   // three wrong, one wrong
+        using var session = fixture.CopyOfBaseExam();
 
         var results = session.Grade();
 

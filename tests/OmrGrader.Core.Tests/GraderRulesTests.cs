@@ -79,6 +79,25 @@ public sealed class GraderRulesTests
     }
 
     [Fact]
+    public void Neither_a_blank_page_nor_a_student_scanned_before_the_teachers_sheet_becomes_the_key()
+    {
+        var grader = new Grader(Template, new GradingScheme());
+        var blank = Sheet("", 1, [], [], null);
+        blank.Reading = blank.Reading with { IsBlankPage = true };
+        var student = Sheet("1001", 2, [0, 1, 2, 3, 0, 2, 2, 0, 0, 0], [0, 1, 1, 1], essay: 4);
+        var other = Sheet("1002", 3, Key, [0, 1, 0, 1], essay: 5);
+        var teacher = Sheet(PortalSheet.TeacherCode, 4, Key, [0, 1, 0, 1], essay: 5);
+        List<ExamSheet> withoutTeacher = [blank, student, other];
+        List<ExamSheet> withTeacher = [student, teacher];
+
+        grader.AssignKeysAutomatically(withoutTeacher);
+        Assert.Equal([SheetRole.Ignored, SheetRole.Key, SheetRole.Student], withoutTeacher.Select(s => s.Role));
+        grader.AssignKeysAutomatically(withTeacher);
+        Assert.Equal([SheetRole.Student, SheetRole.Key], withTeacher.Select(s => s.Role));
+        Assert.Equal(7, Assert.Single(grader.GradeAll(withTeacher)).Sections.Single(s => s.SectionId == "multipleChoice").Earned);
+    }
+
+    [Fact]
     public void The_key_must_answer_exactly_the_counted_questions()
     {
         var grader = new Grader(Template, Saved(choiceCount: 6, choicePoints: 1, essayFullMark: null));

@@ -40,12 +40,12 @@ public sealed class Grader(OmrTemplate template, GradingScheme scheme)
 
         if (ordered.Any(s => s.RoleLocked && s.Role == SheetRole.Key)) return;
 
-        // A sheet that looks like the key but can't be READ is waited for only while no readable
-        // sheet looks like the key; then the first readable sheet does not take the key by default.
+        // While a sheet looks like the key, the first readable sheet does not take the key by
+        // default: a readable one takes it below, one that can't be READ is waited for.
         var competesForKey = ordered.Any(s => !s.Reading.Aligned && s.LooksLikeTeacherSheet && s.Role != SheetRole.Ignored)
-                             && !ordered.Any(s => s.Reading.Aligned && s.LooksLikeTeacherSheet);
+                             || ordered.Any(s => s.Reading.Aligned && s.LooksLikeTeacherSheet && !s.RoleLocked);
         var keyed = new HashSet<string?>();
-        foreach (var s in ordered.Where(s => !s.RoleLocked && s.Reading.Aligned))
+        foreach (var s in ordered.Where(s => !s.RoleLocked && s.Reading.Aligned && s.Role != SheetRole.Ignored))
         {
             var stillNeeded = keyed.Count == 0 && !competesForKey;
             var version = VersionOf(s);

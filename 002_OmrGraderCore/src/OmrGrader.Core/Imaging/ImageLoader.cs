@@ -42,7 +42,10 @@ public static class ImageLoader
 
         if (ext is ".tif" or ".tiff")
         {
-            if (Cv2.ImReadMulti(path, out var pages, ImreadModes.Grayscale) && pages.Length > 0)
+            // OpenCV opens the path natively and fails on a name it can't encode (non-ASCII on
+            // Windows): then the pages are read from a copy under a plain temporary name.
+            if (Cv2.ImReadMulti(path, out var pages, ImreadModes.Grayscale) && pages.Length > 0
+                || ReadMultiFromCopy(path, out pages))
             {
                 for (var i = 0; i < pages.Length; i++)
                     yield return new ScannedPage(path, i, pages[i]);
@@ -53,6 +56,17 @@ public static class ImageLoader
         }
 
         yield return new ScannedPage(path, 0, ReadGray(path));
+    }
+
+    private static bool ReadMultiFromCopy(string path, out Mat[] pages)
+    {
+        var copy = Path.GetTempFileName();
+        try
+        {
+            File.Copy(path, copy, overwrite: true);
+            return Cv2.ImReadMulti(copy, out pages, ImreadModes.Grayscale) && pages.Length > 0;
+        }
+        finally { File.Delete(copy); }
     }
 
     public static Mat ReadGray(string path)

@@ -224,7 +224,9 @@ public partial class MainWindow : Window
         if (WindowOf(row.Folder) != null || _opening.Contains(Path.GetFullPath(row.Folder)))
         { Ui.Error(this, "هذا الاختبار مفتوح الآن. أغلق نافذته أولًا ثم احذفه."); return; }
         if (!Ui.Confirm(this, $"حذف الاختبار «{row.Name}» بكل أوراقه ونتائجه؟ لا يمكن التراجع.")) return;
-        Directory.Delete(row.Folder, recursive: true);
+        try { Directory.Delete(row.Folder, recursive: true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { Ui.Error(this, "تعذّر حذف الاختبار كاملًا — هل أحد ملفاته مفتوح في برنامج آخر؟\n" + ex.Message); }
         Reload();
     }
 
@@ -245,7 +247,9 @@ public partial class MainWindow : Window
         if (_exams.List().Any(x => x.Exam.TemplateName == row.Name))
         { Ui.Error(this, "هذا القالب مستعمل في اختبارات محفوظة، فلا يُحذف."); return; }
         if (!Ui.Confirm(this, $"حذف القالب «{row.Name}»؟")) return;
-        _templates.Delete(row.Stored);
+        try { _templates.Delete(row.Stored); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { Ui.Error(this, "تعذّر حذف القالب كاملًا — هل أحد ملفاته مفتوح في برنامج آخر؟\n" + ex.Message); }
         Reload();
     }
 

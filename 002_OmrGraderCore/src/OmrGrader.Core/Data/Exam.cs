@@ -27,6 +27,6 @@ public sealed class Exam
     /// Anything in the exam file this version of the app does not know about, kept so that
     /// saving the exam does not quietly drop it.
     /// </summary>
-    [System.Text.Json.Serialization.JsonExtensionData]
+    [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? Extra { get; set; }
 }

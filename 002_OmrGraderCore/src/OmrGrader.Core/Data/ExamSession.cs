@@ -405,17 +405,17 @@ public sealed class ExamSession : IDisposable
     /// now. <paramref name="withCrops"/> adds the cut-out of each sheet, which the PDF uses.
     /// </summary>
     public IReadOnlyList<ReviewCase> ReviewCases(bool withCrops = false) =>
-        Export.ReviewReport.Collect(this, Grade(), withCrops);
+        ReviewReport.Collect(this, Grade(), withCrops);
 
     /// <summary>Writes the undecided questions as a PDF, with the cut-out of every sheet that has one.</summary>
     public void ExportReviewPdf(string path)
     {
-        Export.ReviewReport.WritePdf(path, this, ReviewCases(withCrops: true));
+        ReviewReport.WritePdf(path, this, ReviewCases(withCrops: true));
     }
 
     public void ExportGradesPdf(string path)
     {
-        Export.GradesReport.WritePdf(path, this, Grade());
+        GradesReport.WritePdf(path, this, Grade());
     }
 
     /// <summary>Saves the exam (corrections, keys, roster).</summary>

@@ -168,8 +168,7 @@ public static class ExcelExporter
             ws.Cell(row, c++).Value = Judge(s);
             foreach (var col in columns)
             {
-                bool wantTf = col.TrueFalse;
-                ws.Cell(row, c++).Value = wantTf == (s.Kind == SectionKind.TrueFalse) &&
+                ws.Cell(row, c++).Value = col.TrueFalse == (s.Kind == SectionKind.TrueFalse) &&
                     s.OptionCounts.TryGetValue(col.Label, out int n) ? n : "";
             }
             ws.Cell(row, c).Value = s.Blank;

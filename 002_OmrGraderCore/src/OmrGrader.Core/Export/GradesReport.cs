@@ -20,7 +20,7 @@ public static class GradesReport
         => results.Select(r =>
             {
                 var s = roster?.Find(r.StudentId);
-                return new Row(s?.Name ?? "", r.StudentId, s?.Seat ?? "", Og(r),
+                return new Row(s?.Name ?? "", r.StudentId, s?.Seat ?? "", GradeText(r),
                     r.Status, r.Total);
             })
             .OrderBy(r => long.TryParse(r.Seat, out var n) ? n : long.MaxValue)
@@ -80,19 +80,19 @@ public static class GradesReport
                                 .AlignCenter().Text(c).Bold().FontColor(Colors.White);
                     });
 
-                    static IContainer Cell(QuestPDF.Fluent.TableDescriptor t,
+                    static IContainer Cell(TableDescriptor t,
                         Color bg) => t.Cell().Background(bg)
                         .BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten1).Padding(4);
 
-                    foreach (var (g, i) in rows.Select((r, i) => (r, i)))
+                    foreach (var (row, i) in rows.Select((r, i) => (r, i)))
                     {
                         var bg = i % 2 == 0 ? Colors.White : Colors.Grey.Lighten4;
                         Cell(table, bg).AlignCenter().Text((i + 1).ToString());
-                        Cell(table, bg).Text(g.Name == "" ? "—" : g.Name);
-                        Cell(table, bg).AlignCenter().Text(g.Id == "" ? "—" : g.Id);
-                        Cell(table, bg).AlignCenter().Text(g.Seat == "" ? "—" : g.Seat);
-                        Cell(table, bg).AlignCenter().Text(g.Grade).Bold()
-                            .FontColor(g.Status == StudentStatus.Absent
+                        Cell(table, bg).Text(row.Name == "" ? "—" : row.Name);
+                        Cell(table, bg).AlignCenter().Text(row.Id == "" ? "—" : row.Id);
+                        Cell(table, bg).AlignCenter().Text(row.Seat == "" ? "—" : row.Seat);
+                        Cell(table, bg).AlignCenter().Text(row.Grade).Bold()
+                            .FontColor(row.Status == StudentStatus.Absent
                                 ? Colors.Grey.Darken1 : Colors.Black);
                     }
                 });
@@ -123,7 +123,7 @@ public static class GradesReport
     /// <summary>
     /// نصّ خانة الدرجة بحسب حالة الورقة.
     /// </summary>
-    internal static string Og(StudentResult r) => r.Status switch
+    internal static string GradeText(StudentResult r) => r.Status switch
     {
         StudentStatus.Absent => "غائب",
         StudentStatus.Unreadable => "لم تُقرأ",

@@ -74,7 +74,7 @@ public static class ReviewReport
             if (!sheet.Reading.Aligned)
             {
                 cases.Add(new ReviewCase(sheet.Order, label, ReviewCaseKind.NotAligned,
-                    sheet.Reading.Warnings.FirstOrDefault(w => w.StartsWith("الورقة لا تطابق قالب هذا الاختبار"))
+                    sheet.Reading.Warnings.FirstOrDefault(w => w.StartsWith(SheetReader.LayoutMismatchWarning))
                         ?? "لم تُطابق على شكل الورقة: هل هي من اختبار آخر أو تالفة؟ أعد مسحها أو استبعدها.", true));
                 continue;
             }
@@ -286,8 +286,7 @@ public static class ReviewReport
         var question = section.Questions[q.QuestionIndex];
         double s = aligned.Width / template.PageWidthPt;
         var union = BoxPt.Union(question.Options.Select(o => o.Box));
-        const double groupHalf = 2;
-        double groupPad = groupHalf * question.Options[0].Box.Width;
+        double groupPad = 2 * question.Options[0].Box.Width;
         union = template.Direction == ReadingDirection.RightToLeft
             ? union with { X = union.X - groupPad, Width = union.Width + groupPad }
             : union with { Width = union.Width + groupPad };
@@ -331,14 +330,14 @@ public static class ReviewReport
         var rows = cases.Where(c => c.Kind != ReviewCaseKind.MissingSheet)
             .OrderBy(c => c.SheetOrder ?? 0).ThenByDescending(c => c.NeedsDecision).ToList();
         var missing = cases.Where(c => c.Kind == ReviewCaseKind.MissingSheet).ToList();
-        const string primary = "#1F4E79";
+        const string primary = PdfSetup.Primary;
 
         Document.Create(doc => doc.Page(page =>
         {
             page.Size(PageSizes.A4.Landscape());
             page.Margin(1.2f, Unit.Centimetre);
             page.ContentFromRightToLeft();
-            page.DefaultTextStyle(t => t.FontFamily(font, "Segoe UI Symbol").FontSize(10));
+            page.DefaultTextStyle(t => t.FontFamily(font, PdfSetup.Symbols).FontSize(10));
 
             page.Header().PaddingBottom(6).Column(col =>
             {

@@ -107,7 +107,7 @@ public sealed class Grader(OmrTemplate template, GradingScheme scheme)
                 var tq = section.Questions[q];
                 var chosen = sheet.Selected(section.Id, q);
                 var actual = string.Join("+", chosen.Select(i => tq.Options[i].Label));
-                var status1 = sheet.Status(section.Id, q);
+                var markStatus = sheet.Status(section.Id, q);
 
                 QuestionResult qr;
                 if (section.IsChoice)
@@ -119,7 +119,7 @@ public sealed class Grader(OmrTemplate template, GradingScheme scheme)
                     var ok = inExam && chosen.Count == 1 && correct.Contains(chosen[0]);
                     qr = new QuestionResult(section.Id, q, tq.Name, actual,
                         string.Join("/", correct.Select(i => tq.Options[i].Label)),
-                        ok ? points : 0, points, inExam, ok, status1)
+                        ok ? points : 0, points, inExam, ok, markStatus)
                         { Unanswered = inExam && chosen.Count == 0 };
                 }
                 else
@@ -137,7 +137,7 @@ public sealed class Grader(OmrTemplate template, GradingScheme scheme)
                     qr = new QuestionResult(section.Id, q, tq.Name, actual,
                         counted ? FormatNumber(possible) : "",
                         counted ? awarded : 0, counted ? possible : 0,
-                        counted, counted && awarded >= possible, status1);
+                        counted, counted && awarded >= possible, markStatus);
                 }
 
                 questions.Add(qr);

@@ -27,7 +27,7 @@ internal static class LocalRefiner
         var centers = questionBoxes
             .Select(b => new Point2d(b.X + b.Width / 2, b.Y + b.Height / 2)).ToArray();
 
-        int radius = Math.Max(2, (int)Math.Round(MinConfidence * bubbleHeight));
+        int radius = Math.Max(2, (int)Math.Round(0.45 * bubbleHeight));
         int maxRadius = Math.Max(4, (int)Math.Round(0.85 * bubbleHeight));
         int minCell = Math.Max(4, (int)Math.Round(0.5 * bubbleHeight));
         int pitch = Math.Max(2, (int)Math.Round(0.28 * bubbleHeight));
@@ -58,17 +58,17 @@ internal static class LocalRefiner
             : field;
 
         // ── pass 3: a narrow search around the REVISED field ──
-        var prShifts = new Point2d[n];
+        var shifts = new Point2d[n];
         for (int i = 0; i < n; i++)
         {
             Point2d predicted = revised.At(centers[i]);
             var match = Match(referenceNormalized, alignedNormalized,
                               questionBoxes[i], predicted, pitch, pitch, radius);
-            prShifts[i] = match.Confidence >= MinConfidence
+            shifts[i] = match.Confidence >= MinConfidence
                 ? match.Shift
                 : predicted;
         }
-        return prShifts;
+        return shifts;
     }
 
     /// <summary>Normalized cross-correlation over a window, result in original scan

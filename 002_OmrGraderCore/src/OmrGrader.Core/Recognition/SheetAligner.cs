@@ -29,7 +29,7 @@ public static class SheetAligner
     public const double MinimumScore = 0.30;
     private const double GoodScore = 0.55;
 
-    public static Alignment Align(ReferenceSheet reference, Mat scanGray)
+    public static Alignment? Align(ReferenceSheet reference, Mat scanGray)
     {
         // A landscape reference wants a landscape scan; a portrait reference wants a portrait scan.
         var referenceLandscape = reference.Gray.Width > reference.Gray.Height * 1.1;
@@ -69,9 +69,9 @@ public static class SheetAligner
 
     private static Alignment? TryBoth(ReferenceSheet reference, Mat scan, RotateFlags? rotation)
     {
-        var sift = TryAlign(reference, scan, reference.Orb, rotation);
-        if (sift is not null && sift.Score >= GoodScore) return sift;
-        return Better(sift, TryAlign(reference, scan, reference.Sift, rotation));
+        var orb = TryAlign(reference, scan, reference.Orb, rotation);
+        if (orb is not null && orb.Score >= GoodScore) return orb;
+        return Better(orb, TryAlign(reference, scan, reference.Sift, rotation));
     }
 
     private static Alignment? Better(Alignment? a, Alignment? b)
@@ -102,15 +102,15 @@ public static class SheetAligner
         if (scanToRef is null) return null;
 
         // Polish the homography on the normalized pair itself with a global correlation (ECC).
-        using var seedRefToScan = scanToRef;
-        using var polished = RefineEcc(reference.Normalized, scanNorm, seedRefToScan);
-        using var refined = polished ?? seedRefToScan.Clone();
+        using var seedScanToRef = scanToRef;
+        using var polished = RefineEcc(reference.Normalized, scanNorm, seedScanToRef);
+        using var refined = polished ?? seedScanToRef.Clone();
 
         // Drift is what the polished warp does to each matched point: a distorted page shows up as a pattern
         // of arrows, which is what the quality report is about.
-        var mapped = Cv2.PerspectiveTransform(inliers.Select(p => p.Item1).ToArray(), refined);
+        var mapped = Cv2.PerspectiveTransform(inliers.Select(p => p.Scan).ToArray(), refined);
         var limit = 1.8 * reference.BubbleHeightPx;
-        var residuals = inliers.Select((p, i) => (Reference: p.Item2, Drift: new Point2d(mapped[i].X - p.Item2.X, mapped[i].Y - p.Item2.Y)))
+        var residuals = inliers.Select((p, i) => (p.Reference, Drift: new Point2d(mapped[i].X - p.Reference.X, mapped[i].Y - p.Reference.Y)))
             .Where(r => Math.Abs(r.Drift.X) <= limit && Math.Abs(r.Drift.Y) <= limit).ToList();
 
         // Map the polished transform back to the scan's own resolution (divide the scale out), so readers sample

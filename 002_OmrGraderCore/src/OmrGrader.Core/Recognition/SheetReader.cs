@@ -62,13 +62,13 @@ public static class SheetReader
             warnings.Add("وصلت صورة الورقة بالعرض، وعُدّلت تلقائيًا.");
 
         using Mat? oriented = alignment.ScanRotation is { } sr ? SheetAligner.Rotate(scanGray, sr) : null;
-        var og = oriented ?? scanGray;
-        Mat warped = SheetAligner.Warp(og, alignment.RefToScan, reference.Gray.Size());
+        var upright = oriented ?? scanGray;
+        Mat warped = SheetAligner.Warp(upright, alignment.RefToScan, reference.Gray.Size());
         using var normalized = Illumination.Normalize(warped, reference.NormalizationKernel);
 
         var questions = template.Sections.SelectMany(s => s.Questions).ToList();
         double numberWidth = 1.7 * template.AllOptions.Average(o => o.Box.Width);
-        var expand = questions.Select(q =>
+        var questionBoxes = questions.Select(q =>
         {
             var qb = BoxPt.Union(q.Options.Select(o => o.Box));
             if (q.Number != null)
@@ -77,20 +77,20 @@ public static class SheetReader
                     : qb with { Width = qb.Width + numberWidth };
             return reference.ToPx(qb);
         }).ToList();
-        var offsets = LocalRefiner.Refine(reference.Normalized, normalized, expand,
-            reference.BubbleHeightPx, alignment.Residuals, out var mismatch);
+        var offsets = LocalRefiner.Refine(reference.Normalized, normalized, questionBoxes,
+            reference.BubbleHeightPx, alignment.Residuals, out var layoutMatch);
 
-        int missingQuestions = (int)Math.Round((1 - mismatch) * questions.Count);
-        if (mismatch < settings.MinLayoutMatch && missingQuestions >= settings.MinMissingQuestions)
+        int missingQuestions = (int)Math.Round((1 - layoutMatch) * questions.Count);
+        if (layoutMatch < settings.MinLayoutMatch && missingQuestions >= settings.MinMissingQuestions)
         {
             warnings.Add($"{LayoutMismatchWarning}: {missingQuestions} من {questions.Count} سؤالًا "
                 + "ليست في أماكنها. هل هي من اختبار آخر، أو طُبعت قبل تعديل الاختبار في البوابة "
                 + "(ترتيب الأقسام أو عدد الأسئلة)؟ صحّحها في اختبار بقالب الورقة التي طُبعت بها، أو أعد طباعتها.");
             return new SheetReadResult(new SheetReading(sourceName, false, Math.Round(alignment.Score, 3),
                 alignment.UpsideDown,
-                template.BarcodeBox is { } bb0 ? BarcodeDecoder.Decode(og, alignment.RefToScan, reference.ToPx(bb0)) : null,
+                template.BarcodeBox is { } bb0 ? BarcodeDecoder.Decode(upright, alignment.RefToScan, reference.ToPx(bb0)) : null,
                 Array.Empty<QuestionReading>(), warnings)
-            { LayoutMatch = Math.Round(mismatch, 3) }, warped);
+            { LayoutMatch = Math.Round(layoutMatch, 3) }, warped);
         }
 
         var options = template.AllOptions.ToList();
@@ -160,14 +160,14 @@ public static class SheetReader
             }
 
         var student = template.BarcodeBox is { } bb
-            ? BarcodeDecoder.Decode(og, alignment.RefToScan, reference.ToPx(bb))
+            ? BarcodeDecoder.Decode(upright, alignment.RefToScan, reference.ToPx(bb))
             : null;
         if (template.BarcodeBox is not null && student is null)
             warnings.Add("تعذّرت قراءة الباركود؛ أدخل رقم الطالب يدويًّا.");
 
         return new SheetReadResult(
             new SheetReading(sourceName, true, Math.Round(alignment.Score, 3), alignment.UpsideDown,
-                student, readings, warnings) { LayoutMatch = Math.Round(mismatch, 3) },
+                student, readings, warnings) { LayoutMatch = Math.Round(layoutMatch, 3) },
             warped);
     }
 

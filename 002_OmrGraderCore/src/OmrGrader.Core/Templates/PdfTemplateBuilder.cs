@@ -83,7 +83,7 @@ public static class PdfTemplateBuilder
         var layoutCode = FindLayoutCode(text, Flip);
 
         var template = new OmrTemplate(
-            1,
+            OmrTemplate.CurrentFormatVersion,
             name ?? Path.GetFileNameWithoutExtension(pdfPath),
             Path.GetFileName(pdfPath),
             page.Width, pageHeight, direction,

@@ -3,14 +3,14 @@ using OmrGrader.Core.Templates;
 namespace OmrGrader.Core.Grading;
 
 /// <summary>
-/// 문항 분석.
+/// Item analysis.
 ///
-/// 정답이 지정된 모든 선택형 문항에 대해 다음을 구한다.
-/// - 응답자(정상·부정행위) 중 정답률
-/// - 상/하위 27% 변별도
-/// - 무응답 수
-/// - 각 보기 선택 인원수
-/// 정답은 채점 결과에 기록된 문항별 정답을 그대로 쓴다.
+/// For every choice question that has a key answer:
+/// - the share of responders (present or cheating) who got it right
+/// - the discrimination between the top and bottom 27%
+/// - how many left it blank
+/// - how many chose each option
+/// The correct answer is the one recorded for the question in the grading results.
 /// </summary>
 public static class ItemAnalysis
 {
@@ -18,7 +18,7 @@ public static class ItemAnalysis
         OmrTemplate template,
         IReadOnlyList<StudentResult> results)
     {
-        // 정상/부정행위자만 — 결시·보류·미인식은 분포 통계에서 제외.
+        // Present and cheating students only: absent, keyless and unreadable sheets stay out of the statistics.
         var responders = results
             .Where(r => r.Status is StudentStatus.Present or StudentStatus.Cheat)
             .OrderByDescending(r => r.Total)
@@ -37,7 +37,7 @@ public static class ItemAnalysis
                 var asked = responders.Select(r => r.Questions.First(
                     x => x.SectionId == section.Id && x.QuestionIndex == qi)).ToList();
                 if (asked.Count == 0 || !asked[0].Graded)
-                    continue; // 정답 미지정 문항은 통계 없음
+                    continue; // a question with no key answer has no statistics
 
                 var counts = question.Options.ToDictionary(o => o.Label, _ => 0);
                 var blanks = 0;
@@ -49,7 +49,7 @@ public static class ItemAnalysis
                         continue;
                     }
 
-                    // 겹치선택은 선택값이 "1+3" 처럼 합쳐져 들어옴.
+                    // Several marks arrive joined, as in "1+3".
                     foreach (var pick in q.Answer.Split('+'))
                         if (counts.ContainsKey(pick))
                             counts[pick]++;
@@ -57,7 +57,7 @@ public static class ItemAnalysis
 
                 var correctRate = Math.Round(
                     asked.Count(r => r.IsCorrect) / (double)asked.Count, 2);
-                // 변별도(DI) = (상위 27% 정답률) − (하위 27% 정답률).
+                // Discrimination index = (share right in the top 27%) − (share right in the bottom 27%).
                 double PercentCorrect(List<StudentResult> group) =>
                     group.Count == 0 ? 0 : group.Count(r => r.Questions.First(
                         x => x.SectionId == section.Id && x.QuestionIndex == qi).IsCorrect) / (double)group.Count;

@@ -1,7 +1,3 @@
-using OpenCvSharp;
-using ZXing;
-using ZXing.Common;
-
 namespace OmrGrader.Core.Grading;
 
 /// <summary>Role of a scanned page. Students' sheets are corrected against the key.</summary>

@@ -1,7 +1,3 @@
-using OpenCvSharp;
-using ZXing;
-using ZXing.Common;
-
 namespace OmrGrader.Core.Recognition;
 
 /// <summary>Which feature detector aligns a page.</summary>

@@ -51,7 +51,7 @@ public sealed record SheetReading(
 /// <summary>
 /// Thresholds that turn ink darkness into a mark. Darkness is relative to
 /// the ink actually detected in this sheet — see
-/// <see cref="MarkDetector"/> for why a fixed global gate cannot work.
+/// <see cref="SheetReader"/> for why a fixed global gate cannot work.
 /// </summary>
 public sealed record RecognitionSettings
 {
@@ -62,7 +62,7 @@ public sealed record RecognitionSettings
     public double StrongFloor { get; init; } = 0.1;
 
     /// <summary>A mark is darker than this fraction of the sheet's own
-    /// full ink level (see <see cref="MarkDetector"/>).</summary>
+    /// full ink level (see <see cref="SheetReader"/>).</summary>
     public double MarkLevelFactor { get; init; } = 0.55;
 
     /// <summary>Below this the option looks untouched paper (or a pale

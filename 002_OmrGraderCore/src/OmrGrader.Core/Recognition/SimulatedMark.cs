@@ -1,7 +1,7 @@
 namespace OmrGrader.Core.Recognition;
 
 /// <summary>
-/// One filled bubble for <see cref="SheetMarker"/> to draw.
+/// One filled bubble for <see cref="SheetSimulator"/> to draw.
 /// </summary>
 public sealed record SimulatedMark(
     string SectionId,

@@ -9,7 +9,7 @@ namespace OmrGrader.Core.Templates;
 /// on every scanned page.
 ///
 /// <para>
-/// Serialized as stable, indented JSON via <see cref="JsonSerialization"/> —
+/// Serialized as stable, indented JSON via <see cref="TemplateStore"/> —
 /// templates are user-facing data (edited in the template editor, versioned,
 /// and handed to the source PC), so the layout is deliberately readable.
 /// </para>

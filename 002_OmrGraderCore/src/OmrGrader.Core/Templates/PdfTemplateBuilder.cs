@@ -435,26 +435,26 @@ public static class PdfTemplateBuilder
 
         // تُجمع الأرقام المتقاربة في مجموعات، وتُفضَّل المجموعات ذات
         // الأرقام الثلاثة.
-        var glyphs = new List<List<Letter>>();
+        var clusters = new List<List<Letter>>();
         foreach (var l in digits)
         {
             var box = toBox(l.BoundingBox);
-            var glyph = glyphs.FirstOrDefault(g => g.Any(o =>
+            var cluster = clusters.FirstOrDefault(g => g.Any(o =>
             {
                 var p = toBox(o.BoundingBox);
                 return Math.Abs(p.CenterX - box.CenterX) + Math.Abs(p.CenterY - box.CenterY)
                        < 2.5 * Math.Max(l.PointSize, 6);
             }));
-            if (glyph is null) glyphs.Add([l]);
-            else glyph.Add(l);
+            if (cluster is null) clusters.Add([l]);
+            else cluster.Add(l);
         }
-        foreach (var glyph in glyphs.OrderByDescending(g => g.Count == 3))
+        foreach (var cluster in clusters.OrderByDescending(g => g.Count == 3))
         {
-            var start = glyph[0].StartBaseLine;
-            var end = glyph[0].EndBaseLine;
+            var start = cluster[0].StartBaseLine;
+            var end = cluster[0].EndBaseLine;
             var dx = end.X - start.X;
             var dy = end.Y - start.Y;
-            var value = string.Concat(glyph.OrderBy(l => l.StartBaseLine.X * dx + l.StartBaseLine.Y * dy).Select(l => l.Value));
+            var value = string.Concat(cluster.OrderBy(l => l.StartBaseLine.X * dx + l.StartBaseLine.Y * dy).Select(l => l.Value));
             if (value.Length == 3) return value;
         }
         return null;

@@ -19,7 +19,7 @@ public static class ExcelExporter
 
     public static void Export(string path, string examName, OmrTemplate template,
         IReadOnlyList<StudentResult> results, IReadOnlyList<AnswerKey> keys,
-        StudentRoster roster, IReadOnlyList<ReviewCase>? cases = null)
+        StudentRoster? roster, IReadOnlyList<ReviewCase>? cases = null)
     {
         using var wb = new XLWorkbook();
         WriteGrades(wb.AddWorksheet("كشف الدرجات"), examName, results, roster);

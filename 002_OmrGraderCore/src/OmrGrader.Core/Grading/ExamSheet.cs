@@ -16,7 +16,7 @@ public sealed class ExamSheet
 
     public required string SourceName { get; init; }
 
-    /// <summary>ترتيب الورقة (من 0).</summary>
+    /// <summary>ترتيب الورقة (من 1).</summary>
     public int Order { get; set; }
 
     /// <summary>ملف صورة الورقة بعد الاستقامة.</summary>

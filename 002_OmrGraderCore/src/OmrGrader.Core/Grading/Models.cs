@@ -4,9 +4,9 @@ using OmrGrader.Core.Recognition;
 namespace OmrGrader.Core.Grading;
 
 /// <summary>Answer key: a template version bound to its authoritative sheet layout.</summary>
-/// <param name="Version">Templates version this key grades against.</param>
+/// <param name="Version">Test version this key grades against; null when the sheet marks none.</param>
 /// <param name="Sheet">Sheet layout holding the marked (correct) bubbles.</param>
-public sealed record AnswerKey(string Version, ExamSheet Sheet)
+public sealed record AnswerKey(string? Version, ExamSheet Sheet)
 {
     /// <summary>Marked (correct) choice indices for a question.</summary>
     public IReadOnlyList<int> Correct(string sectionId, int questionIndex) =>
@@ -45,14 +45,14 @@ public sealed record SectionScore(
 /// <summary>Complete grading result for one student sheet.</summary>
 /// <param name="Sheet">The marked sheet snapshot graded.</param>
 /// <param name="StudentId">Student identifier.</param>
-/// <param name="Version">Templates version resolved for this student.</param>
+/// <param name="Version">Test version resolved for this student; null when the sheet marks none.</param>
 /// <param name="Status">Submission status.</param>
 /// <param name="Questions">One result per question.</param>
 /// <param name="Sections">Per-section score rollups.</param>
 /// <param name="Total">Total points earned.</param>
 /// <param name="Max">Total points possible.</param>
 public sealed record StudentResult(
-    ExamSheet Sheet, string StudentId, string Version, StudentStatus Status,
+    ExamSheet Sheet, string StudentId, string? Version, StudentStatus Status,
     IReadOnlyList<QuestionResult> Questions, IReadOnlyList<SectionScore> Sections,
     double Total, double Max)
 {

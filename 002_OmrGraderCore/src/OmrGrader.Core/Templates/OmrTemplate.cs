@@ -41,7 +41,7 @@ public sealed record OmrTemplate(
     double PageWidthPt,
     double PageHeightPt,
     ReadingDirection Direction,
-    string LayoutCode,
+    string? LayoutCode,
     IReadOnlyList<string> HeaderNumbers,
     BoxPt? BarcodeBox,
     IReadOnlyList<TemplateSection> Sections)

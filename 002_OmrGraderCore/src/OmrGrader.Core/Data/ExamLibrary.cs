@@ -34,7 +34,7 @@ public sealed partial class ExamLibrary(AppPaths paths)
     {
         paths.EnsureCreated();
         var folder = TemplateLibrary.UniqueFolder(paths.Exams, AppPaths.SafeName(exam.Name));
-        Directory.CreateDirectory(Path.Combine(folder, "الأوراق"));
+        Directory.CreateDirectory(SheetsFolder(folder));
         // Use the unique name on disk, or the picker shows one while the app
         // points at another after a collision.
         exam.Name = Path.GetFileName(folder);

@@ -592,20 +592,20 @@ public partial class ExamWindow : Window
             items.Add("⬜ صفحة فارغة: يبدو أن ظهر الورقة هو الذي مُسح، فاستُبعدت تلقائيًّا. اقلب الرزمة وأعد مسحها.");
         else if (!sheet.Reading.Aligned)
         {
-            var why = sheet.Reading.Warnings.FirstOrDefault(w => w.StartsWith("الورقة لا تطابق قالب هذا الاختبار"));
+            var why = sheet.Reading.Warnings.FirstOrDefault(w => w.StartsWith(SheetReader.LayoutMismatchWarning));
             items.Add(why is not null
                 ? "✗ " + why
                 : "✗ الورقة لم تُطابق على القالب: تأكد أنها من نفس شكل الورقة، أو استبعدها.");
         }
         if (sheet.Role == SheetRole.Student && string.IsNullOrEmpty(sheet.StudentId))
             items.Add("✎ رقم الطالب لم يُقرأ من الباركود: اكتبه في خانة «رقم الطالب».");
-        foreach (var w in sheet.Reading.Warnings.Where(w => !w.Contains("الباركود") && !w.Contains("صفحة فارغة") && !w.Contains("تعذّرت مطابقة") && !w.StartsWith("الورقة لا تطابق قالب هذا الاختبار")))
+        foreach (var w in sheet.Reading.Warnings.Where(w => !w.Contains("الباركود") && !w.Contains("صفحة فارغة") && !w.Contains("تعذّرت مطابقة") && !w.StartsWith(SheetReader.LayoutMismatchWarning)))
             items.Add("ℹ " + w);
-        var titles = Tpl.Sections.ToDictionary(s => s.Id);
+        var sections = Tpl.Sections.ToDictionary(s => s.Id);
         var missed = sheet.Reading.Questions.Where(q => q.NeedsReview && !sheet.Overrides.ContainsKey(ExamSheet.Key(q.SectionId, q.QuestionIndex))).ToList();
         foreach (var q in missed)
         {
-            var section = titles[q.SectionId];
+            var section = sections[q.SectionId];
             var chosen = string.Join("+", q.Selected.Select(i => section.Questions[q.QuestionIndex].Options[i].Label));
             // The two kinds need different decisions: a crossed-out answer has
             // to be counted by the reader, a half-filled one has to be re-marked.
@@ -616,7 +616,7 @@ public partial class ExamWindow : Window
         {
             var groups = sr.Questions.Where(q => q.Unanswered)
                 .GroupBy(q => q.SectionId)
-                .Select(g => titles[g.Key].Title + " " + string.Join("، ", g.Select(q => q.Name)));
+                .Select(g => sections[g.Key].Title + " " + string.Join("، ", g.Select(q => q.Name)));
             items.Add($"◻ لم يظلّل ({sr.UnansweredCount}): {string.Join(" · ", groups)}");
         }
         if (items.Count == 0) items.Add("✓ لا شيء يحتاج مراجعة في هذه الورقة.");

@@ -12,7 +12,7 @@ public sealed record ScanSettings(int Dpi = 300, bool Grayscale = true, bool Dup
 
 /// <summary>
 /// Scanner access through NTwain. Opens a TWAIN session on the given window,
-/// lists the sources and scans from the feeder with file transfer. Hilo: el de la UI.
+/// lists the sources and scans from the feeder with file transfer. Runs on the UI thread.
 /// </summary>
 public sealed class ScannerService : IDisposable
 {
@@ -59,7 +59,7 @@ public sealed class ScannerService : IDisposable
 
     /// <summary>
     /// Scans every sheet in the feeder using file transfer into a temporary folder and hands each page
-    /// (Mat = página decodificada en escala de grises) a <paramref name="onPage"/>. Resolves con the number of pages.
+    /// (a Mat holding the decoded grayscale page) to <paramref name="onPage"/>. Resolves with the number of pages.
     /// </summary>
     public Task<int> ScanAsync(string scannerName, ScanSettings settings, Action<Mat> onPage)
     {
@@ -163,13 +163,13 @@ public sealed class ScannerService : IDisposable
         ReturnCode rc = source.Enable(uiMode, false, _window);
         if (rc == ReturnCode.CheckStatus)
         {
-            // El controlador aceptó con ajustes propios: lo tratamos como éxito.
+            // The driver accepted with settings of its own: that counts as success.
             rc = ReturnCode.Success;
         }
 
         if (rc != ReturnCode.Success && uiMode == SourceEnableMode.NoUI)
         {
-            // Algunos controladores no admiten el modo sin interfaz: reintentamos mostrándola.
+            // Some drivers do not support the no-UI mode: try again with their window shown.
             rc = source.Enable(SourceEnableMode.ShowUI, false, _window);
         }
 
@@ -193,13 +193,13 @@ public sealed class ScannerService : IDisposable
         Try(() => caps.CapAutoFeed.SetValue(BoolType.True));
         Try(() => caps.CapDuplexEnabled.SetValue(s.Duplex ? BoolType.True : BoolType.False));
         Try(() => caps.CapXferCount.SetValue(-1));
-        // Sin descarte automático de hojas en blanco: cada hoja del alimentador llega.
+        // No automatic discarding of blank pages: every sheet in the feeder comes through.
         Try(() => caps.ICapAutoDiscardBlankPages.SetValue(BlankPage.Disabled));
     }
 
     /// <summary>
-    /// Pide al controlador la transferencia por archivo (XferMech=File) y elige un formato
-    /// que admita (TIFF, BMP o PNG). Si no admite el guardado en archivo, lanza una excepción.
+    /// Asks the driver for file transfer (XferMech=File) and picks a format it supports
+    /// (TIFF, BMP or PNG). Throws when it cannot save to a file.
     /// </summary>
     private static FileFormat ChooseFileTransfer(DataSource source)
     {
@@ -228,7 +228,7 @@ public sealed class ScannerService : IDisposable
             }
         }
 
-        return FileFormat.Bmp; // ninguno de los tres admitido: BMP por defecto
+        return FileFormat.Bmp; // none of the three supported: BMP by default
     }
 
     private static string Extension(FileFormat f) => f switch

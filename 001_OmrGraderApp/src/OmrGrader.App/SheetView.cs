@@ -149,9 +149,9 @@ public sealed class SheetView : FrameworkElement
                     double ex = (tx - box.CenterX - dx) / (box.Width * 0.7), ey = (ty - box.CenterY - dy) / (box.Height * 0.7);
                     if (ex * ex + ey * ey <= 1.0)
                     {
-                        bool remove = e.ChangedButton == MouseButton.Right;
-                        bool exclusiveBlank = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
-                        OptionClicked?.Invoke(this, new OptionClick(sec.Id, q, opt, exclusiveBlank, remove));
+                        bool clear = e.ChangedButton == MouseButton.Right;
+                        bool toggle = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+                        OptionClicked?.Invoke(this, new OptionClick(sec.Id, q, opt, toggle, clear));
                         e.Handled = true;
                         return;
                     }

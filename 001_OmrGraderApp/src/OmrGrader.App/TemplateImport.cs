@@ -16,22 +16,22 @@ internal static class TemplateImport
     /// </summary>
     public static StoredTemplate? FromPortal(Window owner, TemplateLibrary library)
     {
-        var g = new OpenFileDialog { Filter = "ملف القالب من البوابة (*.omr.json)|*.omr.json;*.json", Title = "١ من ٢ — اختر «ملف القالب» الذي نزّلته من صفحة الاختبار في البوابة" };
-        if (g.ShowDialog(owner) != true) return null;
+        var jsonDialog = new OpenFileDialog { Filter = "ملف القالب من البوابة (*.omr.json)|*.omr.json;*.json", Title = "١ من ٢ — اختر «ملف القالب» الذي نزّلته من صفحة الاختبار في البوابة" };
+        if (jsonDialog.ShowDialog(owner) != true) return null;
 
-        var p = new OpenFileDialog { Filter = "ملف ورقة المعلم (PDF)|*.pdf", Title = "٢ من ٢ — اختر ملف «ورقة المعلم» (المحفوظ بصيغة PDF من صفحة الطباعة في البوابة)",
-            InitialDirectory = Path.GetDirectoryName(g.FileName) };
-        if (p.ShowDialog(owner) != true) return null;
+        var pdfDialog = new OpenFileDialog { Filter = "ملف ورقة المعلم (PDF)|*.pdf", Title = "٢ من ٢ — اختر ملف «ورقة المعلم» (المحفوظ بصيغة PDF من صفحة الطباعة في البوابة)",
+            InitialDirectory = Path.GetDirectoryName(jsonDialog.FileName) };
+        if (pdfDialog.ShowDialog(owner) != true) return null;
 
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            (StoredTemplate stored, IReadOnlyList<string> warnings) = library.ImportPortal(g.FileName, p.FileName);
+            (StoredTemplate stored, IReadOnlyList<string> warnings) = library.ImportPortal(jsonDialog.FileName, pdfDialog.FileName);
             Mouse.OverrideCursor = null;
 
             OmrTemplate t = stored.Template;
             string summary = $"تمت إضافة القالب «{t.Name}»: {t.BubbleCount} فقاعة.\n\n"
-                + string.Join("\n", t.Sections.Where(s => s.Kind != default(SectionKind)).Select(s => $"• {s.Title}: {s.Questions.Count} × {s.Questions[0].Options.Count}"));
+                + string.Join("\n", t.Sections.Where(s => s.Kind != SectionKind.Flag).Select(s => $"• {s.Title}: {s.Questions.Count} × {s.Questions[0].Options.Count}"));
             if (warnings.Count > 0) summary += "\n\nملاحظات:\n" + string.Join("\n", warnings.Select(w => "• " + w));
             Ui.Info(owner, summary);
             return stored;

@@ -11,7 +11,7 @@ namespace OmrGrader.Core.Export;
 /// </summary>
 public static class ExcelExporter
 {
-    private static readonly XLColor HeaderFill = XLColor.FromHtml("#1F4E79");
+    private static readonly XLColor HeaderFill = XLColor.FromHtml(PdfSetup.Primary);
     private static readonly XLColor CorrectFill = XLColor.FromHtml("#E2F0D9");
     private static readonly XLColor WrongFill = XLColor.FromHtml("#FCE4E4");
     private static readonly XLColor ReviewFill = XLColor.FromHtml("#FFF2CC");

@@ -44,7 +44,7 @@ public partial class ExamWindow : Window
         if (!session.Exam.Scheme.Confirmed && session.Exam.Sheets.Count > 0)
             session.Exam.Scheme.Confirmed = true;
         ExamTitle.Text = session.Exam.Name;
-        Title = session.Exam.Name + " — مُصحِّح البوابة";
+        Title = session.Exam.Name + " — " + App.ProductName;
         UpdateSubtitle();
 
         Viewer.Sheet.OptionClicked += Sheet_OptionClicked;
@@ -695,7 +695,7 @@ public partial class ExamWindow : Window
         SaveEditsButton.IsEnabled = changed > 0;
         UndoEditsButton.IsEnabled = _unsaved.Count > 0;
         PendingText.Text = changed > 0 ? $"● تعديلات غير محفوظة على {changed} ورقة" : "";
-        Title = (changed > 0 ? "* " : "") + _session.Exam.Name + " — مُصحِّح البوابة";
+        Title = (changed > 0 ? "* " : "") + _session.Exam.Name + " — " + App.ProductName;
     }
 
     private void SaveEdits_Click(object sender, RoutedEventArgs e)

@@ -14,18 +14,18 @@ internal static class Ui
     private const MessageBoxOptions Rtl = MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign;
 
     public static void Info(Window owner, string text)
-        => MessageBox.Show(owner, text, "مُصحِّح البوابة", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, Rtl);
+        => MessageBox.Show(owner, text, App.ProductName, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, Rtl);
 
     public static void Error(Window owner, string text)
-        => MessageBox.Show(owner, text, "مُصحِّح البوابة", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, Rtl);
+        => MessageBox.Show(owner, text, App.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, Rtl);
 
     /// <returns>true = yes, false = no, null = cancel</returns>
     public static bool? YesNoCancel(Window owner, string text)
-        => MessageBox.Show(owner, text, "مُصحِّح البوابة", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Cancel, Rtl)
+        => MessageBox.Show(owner, text, App.ProductName, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Cancel, Rtl)
            switch { MessageBoxResult.Yes => true, MessageBoxResult.No => false, _ => null };
 
     public static bool Confirm(Window owner, string text)
-        => MessageBox.Show(owner, text, "مُصحِّح البوابة", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No, Rtl) == MessageBoxResult.Yes;
+        => MessageBox.Show(owner, text, App.ProductName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No, Rtl) == MessageBoxResult.Yes;
 
     public static BitmapSource ToBitmap(Mat mat)
     {

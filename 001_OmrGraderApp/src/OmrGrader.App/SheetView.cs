@@ -45,7 +45,7 @@ public sealed class SheetView : FrameworkElement
         _image = image;
         _template = template;
         _overlays = overlays;
-        _pxPerPt = image is not null && template is not null ? (double)image.PixelWidth / template.PageWidthPt : 1;
+        _pxPerPt = image is not null && template is not null ? image.PixelWidth / template.PageWidthPt : 1;
         _offsets = offsets ?? new Dictionary<(string, int), (double, double)>();
         InvalidateMeasure();
         InvalidateVisual();

@@ -12,8 +12,8 @@ public sealed class GradingScheme
     public bool Confirmed { get; set; }
 
     public double PointsFor(string sectionId, int questionIndex) =>
-        QuestionOverrides.TryGetValue(ExamSheet.Key(sectionId, questionIndex), out var q1) ? q1
-        : PointsPerQuestion.TryGetValue(sectionId, out var q) ? q
+        QuestionOverrides.TryGetValue(ExamSheet.Key(sectionId, questionIndex), out var overridden) ? overridden
+        : PointsPerQuestion.TryGetValue(sectionId, out var perSection) ? perSection
         : 1.0;
 
     /// <summary>عدد أسئلة القسم إن حُدّد.</summary>

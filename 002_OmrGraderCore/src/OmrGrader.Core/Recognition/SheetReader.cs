@@ -109,7 +109,7 @@ public static class SheetReader
 
         // Baseline = the upper tail of the ordinary options (even blank rows carry
         // print-boundary energy); marks are levels above it.
-        var ord = new List<double>();
+        var ordinary = new List<double>();
         {
             int o = 0;
             foreach (var q in questions)
@@ -118,12 +118,12 @@ public static class SheetReader
                 if (n >= 2)
                 {
                     int darkest = Enumerable.Range(o, n).MaxBy(j => raw[j]);
-                    ord.AddRange(Enumerable.Range(o, n).Where(j => j != darkest).Select(j => raw[j]));
+                    ordinary.AddRange(Enumerable.Range(o, n).Where(j => j != darkest).Select(j => raw[j]));
                 }
                 o += q.Options.Count;
             }
         }
-        var ordered = ord.Count > 0 ? ord : raw.ToList();
+        var ordered = ordinary.Count > 0 ? ordinary : raw.ToList();
         double baseline = ordered.Order().ElementAt((int)(ordered.Count * 0.65));
         var shifted = raw.Select(v => Math.Max(0, v - baseline)).ToArray();
 

@@ -380,8 +380,8 @@ public partial class ExamWindow : Window
         var planned = _session.Grader.PlannedTotal();
         SchemeState.Text = SchemeDone ? $"✓{(planned is { } p ? $" المجموع {Grader.FormatNumber(p)}" : "")}" : (RosterDone ? "← مطلوب قبل المسح" : "مطلوب قبل المسح");
         SchemeState.Foreground = SchemeDone ? good : todo;
-        var steps = RosterDone && SchemeDone;
-        ScanButton.Opacity = ImportButton.Opacity = steps ? 1 : 0.55;
+        var ready = RosterDone && SchemeDone;
+        ScanButton.Opacity = ImportButton.Opacity = ready ? 1 : 0.55;
     }
 
     /// <summary>

@@ -1,6 +1,8 @@
 using ClosedXML.Excel;
 using OmrGrader.Core.Data;
 using OmrGrader.Core.Export;
+using OmrGrader.Core.Grading;
+using OmrGrader.Core.Recognition;
 using OpenCvSharp;
 using UglyToad.PdfPig;
 
@@ -55,6 +57,11 @@ public sealed class ReviewAndExportTests(SheetsFixture fixture)
 
         nameless.ManualStudentId = "1001";
         Assert.Equal(2, session.ReviewCases().Count(c => c.Kind == ReviewCaseKind.DuplicateStudent));
+
+        // Faint shading on the teacher's sheet is not a second answer on it.
+        var key = session.Exam.Sheets.First(s => s.Role == SheetRole.Key);
+        key.Reading = key.Reading with { Questions = [key.Reading.Questions[0] with { Status = MarkStatus.Doubtful }, .. key.Reading.Questions.Skip(1)] };
+        Assert.Equal([ReviewCaseKind.Doubtful], session.ReviewCases().Where(c => c.Student == "ورقة المعلم").Select(c => c.Kind));
     }
 
     [Fact]

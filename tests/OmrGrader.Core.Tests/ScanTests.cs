@@ -61,6 +61,7 @@ public sealed class ScanTests(SheetsFixture fixture)
         Assert.Equal((1, 1), (session.AlreadyPresent, session.Replacements));
         Assert.Equal(5, session.Exam.Sheets.Count);
         Assert.Equal(19, session.Grade().Single(r => r.StudentId == "1004").Total);
+        Assert.Equal("*1005", fixture.Add(session, "*1005", SheetsFixture.Marks(SheetsFixture.KeyA, TrueFalse, 5), 16).StudentId);
     }
 
     [Fact]

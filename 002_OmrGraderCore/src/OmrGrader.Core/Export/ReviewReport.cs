@@ -153,7 +153,7 @@ public static class ReviewReport
                     var options = section.Questions[q.QuestionIndex].Options;
                     string reading = q.Selected.Count == 0 ? "لا شيء" : string.Join(" + ", q.Selected.Select(i => options[i].Label));
                     bool isKey = sheet.Role == SheetRole.Key;
-                    var kind = isKey ? ReviewCaseKind.KeyMultiple
+                    var kind = isKey && q.Status == MarkStatus.Multiple ? ReviewCaseKind.KeyMultiple
                         : q.Status == MarkStatus.Multiple ? ReviewCaseKind.MultipleMarks
                         : ReviewCaseKind.Doubtful;
                     string explanation = isKey && q.Status == MarkStatus.Multiple ? "في ورقة المعلم أكثر من إجابة، فستُقبل كلها صحيحة."

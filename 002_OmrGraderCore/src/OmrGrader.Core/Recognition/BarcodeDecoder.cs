@@ -37,7 +37,8 @@ public static class BarcodeDecoder
             .Intersect(new Rect(0, 0, scan.Width, scan.Height));
         if (bounds.Width < 10 || bounds.Height < 5) return null;
 
-        using var crop = new Mat(scan, bounds).Clone();
+        using var region = new Mat(scan, bounds);
+        using var crop = region.Clone();
         string? debug = Environment.GetEnvironmentVariable("OMR_DEBUG_BARCODE");
         if (!string.IsNullOrEmpty(debug)) ImageLoader.WriteImage(crop, debug);
         foreach (double scale in new[] { 1.0, 2.0, 3.0 })
@@ -73,7 +74,8 @@ public static class BarcodeDecoder
 
         ZXingResult? result = reader.Decode(
             new RGBLuminanceSource(bytes, owned.Width, owned.Height, RGBLuminanceSource.BitmapFormat.Gray8));
-        string? text = result?.Text?.Trim().Trim('*');      // CODE-39 start/stop marker
+        string? text = result?.Text?.Trim();
+        if (result?.BarcodeFormat == BarcodeFormat.CODE_39) text = text?.Trim('*');      // CODE-39 start/stop marker
         return string.IsNullOrEmpty(text) ? null : text;
     }
 }

@@ -821,7 +821,7 @@ public partial class ExamWindow : Window
                     Dispatcher.InvokeAsync(() => { Progress.Value = d; StatusText.Text = $"أُعيدت قراءة {d} من {sheets.Count}…"; });
                 });
             }).ConfigureAwait(true);
-            StatusText.Text = $"أُعيدت قراءة {done} ورقة.";
+            _lastAction = $"أُعيدت قراءة {done} ورقة.";
         }
         finally
         {
